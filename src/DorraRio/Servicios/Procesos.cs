@@ -6,7 +6,7 @@ namespace ElteRex.Instalador.Servicios
     public static class Procesos
     {
         // Mientras corre se informa el tiempo transcurrido.
-        public static int Ejecutar(string programa, string argumentos, int minutosMaximos,
+        public static int Ejecutar(string programa, string argumentos, int minutosMaximos = 5,
             ProcessWindowStyle? ventana = null, Action<TimeSpan> mientras = null)
         {
             Bitacora.Escribir("Ejecutando " + System.IO.Path.GetFileName(programa));

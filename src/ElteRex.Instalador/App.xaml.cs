@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ElteRex.Instalador
+{
+    public partial class App : Application
+    {
+    }
+}
