@@ -24,8 +24,8 @@ namespace ElteRex.Instalador.Servicios
     public string NombreBaseDatos { get; set; }
 
     // Valores por defecto de TendraLite cuando no se indica otra cosa.
-    public string Usuario => string.IsNullOrWhiteSpace(UsuarioSql) ? "sa" : UsuarioSql.Trim();
-    public string Password => string.IsNullOrEmpty(UsuarioSql) || UsuarioSql.Trim() == "" ? "<SQL_SA_PASSWORD>" : PasswordSql;
+    public string Usuario => string.IsNullOrWhiteSpace(UsuarioSql) ? SqlExpress.UsuarioSa : UsuarioSql.Trim();
+    public string Password => string.IsNullOrEmpty(UsuarioSql) || UsuarioSql.Trim() == "" ? SqlExpress.PasswordSa : PasswordSql;
     public string Base => string.IsNullOrWhiteSpace(NombreBaseDatos) ? Instalacion.NombreBase : NombreBaseDatos.Trim();
   }
 
@@ -38,7 +38,7 @@ namespace ElteRex.Instalador.Servicios
   public class Instalacion
   {
     public const string CarpetaDatos = @"C:\ElteRex";
-    public const string NombreBase = "TendraLite";
+    public const string NombreBase = "BelvatecLite";
 
     private const long EspacioMinimoServidor = 6L * 1024 * 1024 * 1024;
     private const long EspacioMinimoTerminal = 1L * 1024 * 1024 * 1024;
@@ -78,7 +78,7 @@ namespace ElteRex.Instalador.Servicios
       var carpeta = Path.Combine(_temporal, "paquete");
       InstalacionArchivos.Descomprimir(zip, carpeta);
       if (!cacheado) File.Delete(zip);
-      if (!File.Exists(Path.Combine(carpeta, "TendraLite.exe")))
+      if (!File.Exists(Path.Combine(carpeta, "BelvatecLite.exe")))
         throw new InstaladorException("El paquete descargado no contiene TendraLite.exe.");
       return carpeta;
     }
@@ -154,8 +154,8 @@ namespace ElteRex.Instalador.Servicios
       // terminal, el servidor indicado con el usuario y la contraseña tipeados.
       InstanciaSql instancia = datos.EsServidor ? datos.InstanciaExistente : null;
       var servidor = !datos.EsServidor ? datos.ServidorSql : (instancia != null ? instancia.Servidor : SqlExpress.ServidorLocal);
-      var usuarioSql = instancia != null || !datos.EsServidor ? datos.Usuario : "sa";
-      var passwordSql = instancia != null || !datos.EsServidor ? datos.Password : "<SQL_SA_PASSWORD>";
+      var usuarioSql = instancia != null || !datos.EsServidor ? datos.Usuario : SqlExpress.UsuarioSa;
+      var passwordSql = instancia != null || !datos.EsServidor ? datos.Password : SqlExpress.PasswordSa;
       var baseDatos = datos.Base;
 
       BaseDatosServicio sql;

@@ -57,8 +57,8 @@ namespace ElteRex.Instalador.Servicios
     /// </summary>
     public static bool TendraLiteAbierto(string carpeta)
     {
-      var ruta = Path.Combine(Path.GetFullPath(carpeta), "TendraLite.exe");
-      foreach (var proceso in Process.GetProcessesByName("TendraLite"))
+      var ruta = Path.Combine(Path.GetFullPath(carpeta), "BelvatecLite.exe");
+      foreach (var proceso in Process.GetProcessesByName("BelvatecLite"))
       {
         try
         {
