@@ -16,6 +16,13 @@ namespace ElteRex.Instalador.Pruebas
             Assert.Null(Actualizaciones.FechaDeVersion(null));
         }
 
+        // Otras pruebas escriben en la bitácora a la vez: se lee sin bloquearlas.
+        private static string LeerBitacora()
+        {
+            using (var lector = new StreamReader(new FileStream(Bitacora.Archivo, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return lector.ReadToEnd();
+        }
+
         [Fact]
         public void SinFechaLicenciaOCuitNumericosNoConsultaYDejaSeguir()
         {
@@ -24,7 +31,7 @@ namespace ElteRex.Instalador.Pruebas
             {
                 Actualizaciones.Verificar(caso[1], caso[2], caso[0]);
                 Assert.Contains("Actualizaciones: no se controló (versión " + caso[0] + ", licencia " + caso[1] + ")",
-                                File.ReadAllText(Bitacora.Archivo));
+                                LeerBitacora());
             }
         }
     }
