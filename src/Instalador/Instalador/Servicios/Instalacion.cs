@@ -70,7 +70,7 @@ namespace ElteRex.Instalador.Servicios
       var zip = cacheado ? _manifiesto.PaqueteLocal : Path.Combine(_temporal, "paquete.zip");
       if (!cacheado)
       {
-        _progreso.Estado("Descargando TendraLite " + _manifiesto.Version + "...");
+        _progreso.Estado("Descargando BelvatecLite " + _manifiesto.Version + "...");
         Descargador.Descargar(_manifiesto.UrlPaquete, zip, _manifiesto.PaqueteTamano, _manifiesto.PaqueteSha256, _progreso);
       }
       _progreso.Estado("Descomprimiendo...");
@@ -79,7 +79,7 @@ namespace ElteRex.Instalador.Servicios
       InstalacionArchivos.Descomprimir(zip, carpeta);
       if (!cacheado) File.Delete(zip);
       if (!File.Exists(Path.Combine(carpeta, "BelvatecLite.exe")))
-        throw new InstaladorException("El paquete descargado no contiene TendraLite.exe.");
+        throw new InstaladorException("El paquete descargado no contiene BelvatecLite.exe.");
       return carpeta;
     }
 
@@ -95,8 +95,8 @@ namespace ElteRex.Instalador.Servicios
     {
       while (InstalacionArchivos.TendraLiteAbierto(carpeta))
       {
-        if (!_confirmar("TendraLite está abierto en esta PC. Cerralo y presioná Sí para continuar."))
-          throw new InstaladorException("Instalación cancelada: TendraLite sigue abierto.");
+        if (!_confirmar("BelvatecLite está abierto en esta PC. Cerralo y presioná Sí para continuar."))
+          throw new InstaladorException("Instalación cancelada: BelvatecLite sigue abierto.");
       }
     }
 
@@ -252,7 +252,7 @@ namespace ElteRex.Instalador.Servicios
       var local = LicenciaLocal.Buscar(carpeta, usuario);
       if (local == null)
         throw new InstaladorException("No se encontró una licencia en " + carpeta +
-                                      ". Elegí la carpeta donde está instalado TendraLite.");
+                                      ". Elegí la carpeta donde está instalado BelvatecLite.");
 
       _progreso.Estado("Verificando la licencia...");
       _progreso.Porcentaje(null);
@@ -327,7 +327,7 @@ namespace ElteRex.Instalador.Servicios
       catch (Exception ex)
       {
         throw new InstaladorException("No se pudo conectar con la base en " + servidor +
-                                      ". Verificá que el servidor esté encendido y ya tenga TendraLite instalado.", ex);
+                                      ". Verificá que el servidor esté encendido y ya tenga BelvatecLite instalado.", ex);
       }
       if (version < _manifiesto.VersionBaseDatos)
         throw new InstaladorException("El servidor todavía no está actualizado. Ejecutá primero este instalador en la PC servidor.");
