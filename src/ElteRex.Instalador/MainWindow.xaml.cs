@@ -146,7 +146,7 @@ namespace ElteRex.Instalador
             rbPrimera.IsEnabled = false;
             btnSiguiente.Content = "Actualizar";
 
-            if (versionInstalada != null && string.CompareOrdinal(versionInstalada, _manifiesto.Version) >= 0)
+            if (versionInstalada != null && Manifiesto.CompararVersiones(versionInstalada, _manifiesto.Version) >= 0)
             {
                 MessageBox.Show(this, "Ya tenés la última versión de BelvatecLite (" + _manifiesto.Version + ").",
                                 Titulo, MessageBoxButton.OK, MessageBoxImage.Information);

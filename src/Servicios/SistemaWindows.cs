@@ -66,22 +66,31 @@ namespace ElteRex.Instalador.Servicios
             abreviatura.Save();
         }
 
-        public static void AgregarPermiso(string carpeta, IdentityReference cuenta, FileSystemRights derechos)
+        // Reemplaza el permiso que la cuenta ya tuviera en la carpeta.
+        public static void AgregarPermiso(string carpeta, IdentityReference cuenta, FileSystemRights derechos,
+            InheritanceFlags herencia = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit)
         {
             var info = new DirectoryInfo(carpeta);
             DirectorySecurity permisos = info.GetAccessControl();
-            permisos.AddAccessRule(new FileSystemAccessRule(cuenta, derechos,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+            permisos.SetAccessRule(new FileSystemAccessRule(cuenta, derechos,
+                herencia,
                 PropagationFlags.None, AccessControlType.Allow));
             info.SetAccessControl(permisos);
         }
 
         // La licencia se escribe con el usuario de Windows que tenga abierta la sesion,
         // y los usuarios comunes no pueden escribir en Archivos de programa: hay que
-        // permitirles escribir en esa carpeta.
+        // permitirles escribir en esa carpeta y en las licencias, pero no en los programas.
         public static void PermitirEscrituraUsuarios(string carpeta)
         {
-            AgregarPermiso(carpeta, new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), FileSystemRights.Modify);
+            var usuarios = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+            AgregarPermiso(carpeta, usuarios, FileSystemRights.Modify, InheritanceFlags.None);
+            foreach (string archivo in Directory.GetFiles(carpeta, "Licencia_*.xml"))
+            {
+                FileSecurity permisos = File.GetAccessControl(archivo);
+                permisos.SetAccessRule(new FileSystemAccessRule(usuarios, FileSystemRights.Modify, AccessControlType.Allow));
+                File.SetAccessControl(archivo, permisos);
+            }
         }
 
         // Usa el campo que el propio programa escribe en la licencia

@@ -63,6 +63,7 @@ namespace ElteRex.Instalador.Pruebas
             Assert.Equal("Versión 2026.08.24-2 (24/08/2026)\n•  Cobro con QR\n\nVersión 2026.08.24-1 (24/08/2026)\n•  Ticket nuevo",
                          manifiesto.TextoNovedades("2026.07.10-1"));
             Assert.Equal("", manifiesto.TextoNovedades("2026.08.24-2"));
+            Assert.Equal("", manifiesto.TextoNovedades("2026.08.24-10"));
         }
 
         [Fact]

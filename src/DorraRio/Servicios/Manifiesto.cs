@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace ElteRex.Instalador.Servicios
@@ -42,13 +43,26 @@ namespace ElteRex.Instalador.Servicios
             List<NovedadesVersion> visibles = (Novedades ?? new List<NovedadesVersion>()).Where(n => n.Cambios != null && n.Cambios.Count > 0).ToList();
             visibles = string.IsNullOrEmpty(versionInstalada)
                 ? visibles.Take(1).ToList()
-                : visibles.Where(n => string.CompareOrdinal(n.Version, versionInstalada) > 0).ToList();
+                : visibles.Where(n => CompararVersiones(n.Version, versionInstalada) > 0).ToList();
             return string.Join("\n\n", visibles.Select(n =>
             {
                 DateTime? fecha = Actualizaciones.FechaDeVersion(n.Version);
                 return "Versión " + n.Version + (fecha == null ? "" : " (" + fecha.Value.ToString("dd/MM/yyyy") + ")")
                     + "\n" + string.Join("\n", n.Cambios.Select(c => "•  " + c));
             }));
+        }
+
+        // Compara las versiones por sus números y no como texto: "2026.08.24-9" es anterior a "2026.08.24-10".
+        public static int CompararVersiones(string a, string b)
+        {
+            string[] partesA = Regex.Split(a ?? "", @"\D+"), partesB = Regex.Split(b ?? "", @"\D+");
+            for (int i = 0; i < Math.Max(partesA.Length, partesB.Length); i++)
+            {
+                long numeroA = i < partesA.Length && long.TryParse(partesA[i], out var x) ? x : 0;
+                long numeroB = i < partesB.Length && long.TryParse(partesB[i], out var y) ? y : 0;
+                if (numeroA != numeroB) return numeroA.CompareTo(numeroB);
+            }
+            return 0;
         }
 
         [ScriptIgnore]
