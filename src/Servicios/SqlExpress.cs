@@ -227,7 +227,7 @@ namespace ElteRex.Instalador.Servicios
 
         static string MotivoFalla(string tarea, int codigo)
         {
-            if (codigo == unchecked((int)0xC000013A))
+            if (codigo == Procesos.CodigoVentanaCerrada)
                 return $"Se cerró la ventana de SQL Server antes de terminar y no se pudo {tarea}. Volvé a ejecutar el instalador y dejá que termine solo.";
             return $"No se pudo {tarea} (código {codigo}). Revisá la conexión a internet y volvé a ejecutar el instalador.";
         }
