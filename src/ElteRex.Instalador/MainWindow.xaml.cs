@@ -63,11 +63,11 @@ namespace ElteRex.Instalador
 
         private void MarcarPaso(int paso)
         {
-            Border[] limites = { paso1, paso2, paso3 };
+            Border[] bordes = { paso1, paso2, paso3 };
             TextBlock[] rotulos = { txtPaso1, txtPaso2, txtPaso3 };
             for (int posicion = 0; posicion < 3; posicion++)
             {
-                limites[posicion].Background = posicion + 1 < paso ? PasoHecho
+                bordes[posicion].Background = posicion + 1 < paso ? PasoHecho
                                              : posicion + 1 == paso ? PasoActivo : PasoPendiente;
                 rotulos[posicion].Foreground = posicion + 1 == paso ? Brushes.White : new SolidColorBrush(Color.FromRgb(0x8F, 0xA6, 0xBF));
                 rotulos[posicion].FontWeight = posicion + 1 == paso ? FontWeights.SemiBold : FontWeights.Normal;
@@ -100,9 +100,9 @@ namespace ElteRex.Instalador
                 {
                     Bitacora.Escribir(ex.ToString());
                     txtVersion.Text = "No se pudo consultar la versión disponible";
-                    bool abierto = MessageBox.Show(this, MensajeDe(ex) + "\n\n¿Tenés el paquete ya descargado? Presioná Sí para elegir el archivo BelvatecLite_*.zip.",
+                    bool tienePaquete = MessageBox.Show(this, MensajeDe(ex) + "\n\n¿Tenés el paquete ya descargado? Presioná Sí para elegir el archivo BelvatecLite_*.zip.",
                                                    Titulo, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
-                    if (!abierto || !await ElegirPaqueteLocal())
+                    if (!tienePaquete || !await ElegirPaqueteLocal())
                     {
                         Close();
                         return;

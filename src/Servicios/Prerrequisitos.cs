@@ -37,13 +37,13 @@ namespace ElteRex.Instalador.Servicios
         public static bool WebView2Instalado()
         {
             foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
-            foreach (var vista in new[]
+            foreach (var subclave in new[]
                 {
                     @"SOFTWARE\WOW6432Node\" + ClaveWebView2,
                     @"SOFTWARE\" + ClaveWebView2,
                 })
-            using (var base64 = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
-            using (var clave = base64.OpenSubKey(vista))
+            using (var raiz = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
+            using (var clave = raiz.OpenSubKey(subclave))
             {
                 string version = clave == null ? null : clave.GetValue("pv") as string;
                 if (!string.IsNullOrEmpty(version) && version != "0.0.0.0") return true;

@@ -59,11 +59,11 @@ namespace ElteRex.Instalador.Servicios
             }
 
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-            dynamic abreviatura = shell.CreateShortcut(acceso);
-            abreviatura.TargetPath = ejecutable;
-            abreviatura.WorkingDirectory = carpeta;
-            abreviatura.IconLocation = ejecutable + ",0";
-            abreviatura.Save();
+            dynamic accesoDirecto = shell.CreateShortcut(acceso);
+            accesoDirecto.TargetPath = ejecutable;
+            accesoDirecto.WorkingDirectory = carpeta;
+            accesoDirecto.IconLocation = ejecutable + ",0";
+            accesoDirecto.Save();
         }
 
         // Reemplaza el permiso que la cuenta ya tuviera en la carpeta.
