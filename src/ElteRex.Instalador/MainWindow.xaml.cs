@@ -68,7 +68,7 @@ namespace ElteRex.Instalador
             for (int posicion = 0; posicion < 3; posicion++)
             {
                 bordes[posicion].Background = posicion + 1 < paso ? PasoHecho
-                                             : posicion + 1 == paso ? PasoActivo : PasoPendiente;
+                                            : posicion + 1 == paso ? PasoActivo : PasoPendiente;
                 rotulos[posicion].Foreground = posicion + 1 == paso ? Brushes.White : new SolidColorBrush(Color.FromRgb(0x8F, 0xA6, 0xBF));
                 rotulos[posicion].FontWeight = posicion + 1 == paso ? FontWeights.SemiBold : FontWeights.Normal;
             }
@@ -101,7 +101,7 @@ namespace ElteRex.Instalador
                     Bitacora.Escribir(ex.ToString());
                     txtVersion.Text = "No se pudo consultar la versión disponible";
                     bool tienePaquete = MessageBox.Show(this, MensajeDe(ex) + "\n\n¿Tenés el paquete ya descargado? Presioná Sí para elegir el archivo BelvatecLite_*.zip.",
-                                                   Titulo, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
+                                                        Titulo, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
                     if (!tienePaquete || !await ElegirPaqueteLocal())
                     {
                         Close();
